@@ -16,6 +16,7 @@ namespace PelsaRio
         public string accountID { get; set; }
         public string secretKey { get; set; }
         public string url { get; set; }
+        public string apiUrl { get; set; }
     }
 
     /// <summary>
@@ -228,7 +229,7 @@ namespace PelsaRio
                 throw new ArgumentException("Invalid Sharpspring settings.");
             }
 
-            ApiUrl = API_URL + "accountID=" + this.mSettings.accountID + "&secretKey=" + this.mSettings.secretKey;
+            ApiUrl = (this.mSettings.apiUrl ?? API_URL) + "accountID=" + this.mSettings.accountID + "&secretKey=" + this.mSettings.secretKey;
            
             if(this.mSettings.url.Substring(this.mSettings.url.Length - 1) == "/")
             {
