@@ -46,9 +46,11 @@ namespace PelsaRio.Tests
             TDatasourceSharpspring datasource = new TDatasourceSharpspring();
             List<string[]> rows = Import(datasource, "[{id:'7',companyName:'Acme',firstName:'Anna',lastName:'Berger',phoneNumber:'111',officePhoneNumber:'333',mobilePhoneNumber:'222'}]");
 
-            Assert.Equal(new[] { "DisplayName DSFT_STRING", "Main PhoneNumber DSFT_PHONENUMBER", "Home PhoneNumber DSFT_PHONENUMBER", "Mobile PhoneNumber DSFT_PHONENUMBER", "PopUpUri DSFT_POPUP" },
+            Assert.Equal(new[] { "DisplayName DSFT_STRING", "Main PhoneNumber DSFT_PHONENUMBER", "Mobile PhoneNumber DSFT_PHONENUMBER", "Home PhoneNumber DSFT_PHONENUMBER", "PopUpUri DSFT_POPUP" },
                 datasource.Fields.Select(aField => aField.FieldLabel + " " + aField.FieldType));
-            Assert.Equal(new[] { new[] { "Anna Berger", "111", "222", "333", "https://app.test/lead/7" } }, rows);
+            Assert.Single(rows);
+            Assert.Equal(new[] { "DisplayName=Anna Berger", "Main PhoneNumber=111", "Mobile PhoneNumber=222", "Home PhoneNumber=333", "PopUpUri=https://app.test/lead/7" },
+                datasource.Fields.Select((aField, aIndex) => aField.FieldLabel + "=" + rows[0][aIndex]));
             Assert.False(datasource.Failed);
         }
 

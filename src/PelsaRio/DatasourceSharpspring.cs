@@ -210,8 +210,8 @@ namespace PelsaRio
         {
             this.AddDatasourceField(new TDatasourceField { Identifier = "DisplayName", FieldLabel = "DisplayName", FieldType = TDatasourceFieldTypeEnum.DSFT_STRING });
             this.AddDatasourceField(new TDatasourceField { Identifier = "Main PhoneNumber", FieldLabel = "Main PhoneNumber", FieldType = TDatasourceFieldTypeEnum.DSFT_PHONENUMBER });
-            this.AddDatasourceField(new TDatasourceField { Identifier = "Home PhoneNumber", FieldLabel = "Home PhoneNumber", FieldType = TDatasourceFieldTypeEnum.DSFT_PHONENUMBER });
             this.AddDatasourceField(new TDatasourceField { Identifier = "Mobile PhoneNumber", FieldLabel = "Mobile PhoneNumber", FieldType = TDatasourceFieldTypeEnum.DSFT_PHONENUMBER });
+            this.AddDatasourceField(new TDatasourceField { Identifier = "Home PhoneNumber", FieldLabel = "Home PhoneNumber", FieldType = TDatasourceFieldTypeEnum.DSFT_PHONENUMBER });
             this.AddDatasourceField(new TDatasourceField { Identifier = "PopUpUri", FieldLabel = "PopUpUri", FieldType = TDatasourceFieldTypeEnum.DSFT_POPUP });
         }
 
