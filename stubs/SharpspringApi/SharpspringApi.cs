@@ -50,11 +50,12 @@ namespace SharpspringApi
                 if ((string)request["method"] == "getLeads")
                 {
                     JToken fields = request["params"]["fields"];
+                    JArray names = fields as JArray ?? new JArray(fields);
                     JArray leads = new JArray();
                     foreach (JObject lead in aLeads)
                     {
                         JObject selected = new JObject();
-                        foreach (JToken field in fields is JArray ? fields : new JArray(fields))
+                        foreach (JToken field in names)
                         {
                             selected[(string)field] = lead[(string)field];
                         }
