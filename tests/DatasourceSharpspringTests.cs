@@ -77,9 +77,10 @@ namespace PelsaRio.Tests
         }
 
         [Fact]
-        public void RequestSizeCapsRowsAndEmptyAccountGivesNone()
+        public void PagesOfRequestSizeHoldEachRowOnceAndEmptyAccountGivesNone()
         {
-            Assert.Single(Import(new TDatasourceSharpspring(), "[{id:'1',phoneNumber:'1'},{id:'2',phoneNumber:'2'}]", 1));
+            List<string[]> rows = Import(new TDatasourceSharpspring(), "[{id:'1',phoneNumber:'1'},{id:'2'},{id:'3',phoneNumber:'3'},{id:'4',phoneNumber:'4'}]", 2);
+            Assert.Equal(new[] { "1", "3", "4" }, rows.Select(aRow => aRow[1]));
 
             TDatasourceSharpspring datasource = new TDatasourceSharpspring();
             Assert.Empty(Import(datasource, "[]"));

@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.IO;
 
@@ -54,7 +55,7 @@ namespace PelsaRio
         {
             try
             {
-                if ((aIndex >= aTotal) || (aIndex >= aRequestSize))
+                if (aIndex >= aTotal)
                 {
                     return false;
                 }
@@ -79,7 +80,7 @@ namespace PelsaRio
                     string result = streamReader.ReadToEnd();
                     var jsonResult = JObject.Parse(result);
 
-                    foreach (var recordo in (JArray)jsonResult["result"]["lead"])
+                    foreach (var recordo in ((JArray)jsonResult["result"]["lead"]).Skip(aIndex))
                     {
                         JObject record = (JObject)recordo;
 
@@ -94,11 +95,11 @@ namespace PelsaRio
                        
                         string[] contactsDetails = ContactRecords(id, companyName, firstName, lastName, phone, officePhone, mobilePhone);
                         countTotal++;
+                        aIndex++;
 
                         if (contactsDetails != null)
                         {
                             aList.Add(contactsDetails);
-                            aIndex++;
                             if (aList.Count >= aRequestSize)
                             {
                                 break;

@@ -1,5 +1,5 @@
 // Stand-in for the host's Datasource Framework, which loads datasource plug-ins and cannot be had here.
-// It holds only what the plug-in uses, and Import does the host's part of one import.
+// It holds only what the plug-in uses, and Import does the host's part of one import, page by page.
 using System;
 using System.Collections.Generic;
 
@@ -39,7 +39,15 @@ namespace BravaLor.Datasource2
             int index = 0;
             InitializeDatasource(aJsonDatasourceSettings, true);
             CreateDatasourceFields();
-            AddDatasourceRows(ref index, aRequestSize, GetTotal(), list);
+            int? total = GetTotal();
+            List<string[]> page = new List<string[]>();
+            // asks for the next page once a page has been filled
+            while (AddDatasourceRows(ref index, aRequestSize, total, page) && page.Count >= aRequestSize)
+            {
+                list.AddRange(page);
+                page = new List<string[]>();
+            }
+            list.AddRange(page);
             return list;
         }
 
