@@ -33,6 +33,19 @@ namespace PelsaRio.Tests
             }
         }
 
+        // Records the size of each page the host asks for.
+        class TPageRecordingDatasource : TDatasourceSharpspring
+        {
+            public List<int> PageSizes = new List<int>();
+
+            protected override bool AddDatasourceRows(ref int aIndex, int aRequestSize, int? aTotal, List<string[]> aList)
+            {
+                bool ret = base.AddDatasourceRows(ref aIndex, aRequestSize, aTotal, aList);
+                PageSizes.Add(aList.Count);
+                return ret;
+            }
+        }
+
         [Fact]
         public void ImportRefusesEmptySettings()
         {
@@ -79,8 +92,10 @@ namespace PelsaRio.Tests
         [Fact]
         public void PagesOfRequestSizeHoldEachRowOnceAndEmptyAccountGivesNone()
         {
-            List<string[]> rows = Import(new TDatasourceSharpspring(), "[{id:'1',phoneNumber:'1'},{id:'2'},{id:'3',phoneNumber:'3'},{id:'4',phoneNumber:'4'}]", 2);
+            TPageRecordingDatasource paged = new TPageRecordingDatasource();
+            List<string[]> rows = Import(paged, "[{id:'1',phoneNumber:'1'},{id:'2'},{id:'3',phoneNumber:'3'},{id:'4',phoneNumber:'4'}]", 2);
             Assert.Equal(new[] { "1", "3", "4" }, rows.Select(aRow => aRow[1]));
+            Assert.Equal(new[] { 2, 1 }, paged.PageSizes);
 
             TDatasourceSharpspring datasource = new TDatasourceSharpspring();
             Assert.Empty(Import(datasource, "[]"));
