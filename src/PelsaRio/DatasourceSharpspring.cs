@@ -80,10 +80,8 @@ namespace PelsaRio
                     string result = streamReader.ReadToEnd();
                     var jsonResult = JObject.Parse(result);
 
-                    foreach (var recordo in ((JArray)jsonResult["result"]["lead"]).Skip(aIndex))
+                    foreach (JObject record in ((JArray)jsonResult["result"]["lead"]).Skip(aIndex))
                     {
-                        JObject record = (JObject)recordo;
-
                         // get data from record
                         string id = (string)record["id"];
                         string companyName = (string)record["companyName"];
