@@ -160,7 +160,7 @@ namespace PelsaRio
                 }
                 else
                 {
-                    contactsDetails[0] = (string)"";
+                    contactsDetails[0] = "";
                 }
 
                 if (phone == null)
