@@ -45,9 +45,7 @@ namespace PelsaRio
         protected override bool AddDatasourceRows(ref int aIndex, int aRequestSize, int? aTotal,
             List<string[]> aList)
         {
-            bool ret = AddDatasourceRowsContacts(ref aIndex, aRequestSize, aTotal, aList);
-
-            return ret;
+            return AddDatasourceRowsContacts(ref aIndex, aRequestSize, aTotal, aList);
         }
 
         protected bool AddDatasourceRowsContacts(ref int aIndex, int aRequestSize, int? aTotal,
