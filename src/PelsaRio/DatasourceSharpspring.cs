@@ -129,12 +129,7 @@ namespace PelsaRio
         {
             try
             {
-                string id = aId;
-                string phone = aPhone;
-                string mobilephone = aMobilephone;
-                string officephone = aOfficephone;
-
-                if(id==null || (phone == null && mobilephone == null && officephone == null))
+                if(aId==null || (aPhone == null && aMobilephone == null && aOfficephone == null))
                 {
                     return null;
                 }
@@ -161,34 +156,34 @@ namespace PelsaRio
                     contactsDetails[0] = "";
                 }
 
-                if (phone == null)
+                if (aPhone == null)
                 {
                     contactsDetails[1] = "";
                 }
                 else
                 {
-                    contactsDetails[1] = phone;
+                    contactsDetails[1] = aPhone;
                 }
 
-                if(mobilephone == null)
+                if(aMobilephone == null)
                 {
                     contactsDetails[2] = "";
                 }
                 else
                 {
-                    contactsDetails[2] = mobilephone;
+                    contactsDetails[2] = aMobilephone;
                 }
 
-                if (officephone == null)
+                if (aOfficephone == null)
                 {
                     contactsDetails[3] = "";
                 }
                 else
                 {
-                    contactsDetails[3] = officephone;
+                    contactsDetails[3] = aOfficephone;
                 }
                 
-                contactsDetails[4] = DatabaseUrl + "lead/" + id;
+                contactsDetails[4] = DatabaseUrl + "lead/" + aId;
 
                 return contactsDetails;
             }
